@@ -282,10 +282,8 @@ namespace PHARM.Server
           break;
         case "GetBarcodeTemplateProcess":
           {
-            // Both parameters are cast to non-nullable types first, so each must be supplied and
-            // the HasValue checks are always true.
-            DateTime? date = (DateTime) process.GetParameterValue("ActualDate");
-            int? version = (int) process.GetParameterValue("Version");
+            DateTime? date = (DateTime?) process.GetParameterValue("ActualDate");
+            int? version = (int?) process.GetParameterValue("Version");
             BARCODE_TEMPLATE result = null;
             // Only templates of the RECIPE entity are searched. The first one matching either the
             // version or the date range is returned, and null is returned if none matches.
