@@ -124,7 +124,6 @@ namespace GEst.Server.Processing
   {
     public object this[Process process]
     {
-      get { return this[process.Name]; }
       set { this[process.Name] = value; }
     }
   }
@@ -265,19 +264,11 @@ namespace VCLib.Common
 
 namespace VCLib.Exceptions
 {
-  /// <summary>An error whose message is for the user, shown with a caption and an icon.</summary>
+  /// <summary>An error whose message is for the user; the stand-in has no window for its caption and icon.</summary>
   public class ClientInformationException : Exception
   {
     public ClientInformationException(string message, Exception innerException = null, string caption = null, MessageBoxIcon icon = MessageBoxIcon.None)
-      : base(message, innerException)
-    {
-      Caption = caption;
-      Icon = icon;
-    }
-
-    public string Caption { get; }
-
-    public MessageBoxIcon Icon { get; }
+      : base(message, innerException) { }
   }
 }
 
