@@ -9,6 +9,7 @@ using GEst.Common;
 using GEst.Common.Fields;
 using GEst.Expression;
 using GEst.Parsing;
+using GEst.Server;
 using GEst.Server.Processing;
 
 namespace GEst.Common
@@ -71,12 +72,16 @@ namespace GEst.Common
       return result;
     }
 
-    /// <summary>Loads the paths of FetchAttributes. A key that no row has leaves the object as it is.</summary>
+    /// <summary>
+    /// Loads the paths of FetchAttributes, on the running process's transaction where there is one.
+    /// A key that no row has leaves the object as it is.
+    /// </summary>
     public void Fetch()
     {
-      using (IDbConnection connection = Parser.Current.GetConnection())
+      IDbTransaction transaction = (IDbTransaction)ServerProcessor.GetTransaction(out _);
+      using (IDbConnection own = transaction == null ? Parser.Current.GetConnection() : null)
       {
-        Load(connection, FetchAttributes.Paths.Select(p => p.Steps).ToList());
+        Load(transaction?.Connection ?? own, FetchAttributes.Paths.Select(p => p.Steps).ToList());
       }
     }
 
