@@ -285,17 +285,21 @@ namespace PHARM.Server
             DateTime? date = (DateTime?) process.GetParameterValue("ActualDate");
             int? version = (int?) process.GetParameterValue("Version");
             BARCODE_TEMPLATE result = null;
-            // Only templates of the RECIPE entity are searched. The first one matching either the
-            // version or the date range is returned, and null is returned if none matches.
+            // Only templates of the RECIPE entity are searched. A template of the requested version
+            // is returned, else the first one whose date range covers the date, and null is
+            // returned if none matches.
             if (templates.TryGetValue("RECIPE", out List<BARCODE_TEMPLATE> btList))
             {
               foreach (BARCODE_TEMPLATE bt in btList)
               {
-                if ((version.HasValue && version.Value == bt.Version.Value) || 
-                    date.HasValue && bt.BeginDate.Value <= date.Value && (bt.EndDate.IsNull || bt.EndDate.Value >= date.Value))
+                if (version.HasValue && version.Value == bt.Version.Value)
                 {
                   result = bt;
                   break;
+                }
+                if (result == null && date.HasValue && bt.BeginDate.Value <= date.Value && (bt.EndDate.IsNull || bt.EndDate.Value >= date.Value))
+                {
+                  result = bt;
                 }
               }
             }

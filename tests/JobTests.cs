@@ -84,12 +84,14 @@ namespace PHARM.Tests
     #region GetBarcodeTemplateProcess
 
     [Fact]
-    public void Template_ByVersionAloneOrByDateAlone()
+    public void Template_ByVersionAloneOrByDateAlone_VersionFirst()
     {
       BARCODE_TEMPLATE byVersion = (BARCODE_TEMPLATE)Run("GetBarcodeTemplateProcess", "PHARM.RECIPE", 0, new Dictionary<string, object> { ["Version"] = 2 })["Barcode"];
       Assert.Equal(2, byVersion.Version.Value);
       BARCODE_TEMPLATE byDate = (BARCODE_TEMPLATE)Run("GetBarcodeTemplateProcess", "PHARM.RECIPE", 0, new Dictionary<string, object> { ["ActualDate"] = new DateTime(2026, 3, 1) })["Barcode"];
       Assert.Equal(Template2026, byDate.BarcodeTemplateID.Value);
+      BARCODE_TEMPLATE byBoth = (BARCODE_TEMPLATE)Run("GetBarcodeTemplateProcess", "PHARM.RECIPE", 0, new Dictionary<string, object> { ["Version"] = 2, ["ActualDate"] = new DateTime(2026, 3, 1) })["Barcode"];
+      Assert.Equal(2, byBoth.Version.Value);
     }
 
     [Fact]
