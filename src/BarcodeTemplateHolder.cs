@@ -141,7 +141,7 @@ namespace PHARM.Server
               BitArray ba = new BitArray(length);
               foreach (BARCODE_TEMPLATE_ATTRIBUTE bta in barcodeTemplate.BarcodeTemplateAttributes)
               {
-                string atributeName = bta.Name.Value ?? bta.Description.Value;
+                string attributeName = bta.Name.Value ?? bta.Description.Value;
                 try
                 {
                   object value = bta.LexemValue.Evaluate(entity);
@@ -151,7 +151,7 @@ namespace PHARM.Server
                   }
                   if (value is null)
                   {
-                    throw new ClientInformationException(String.Format("Атрибут {0}. {1} вернул пустое значение. Проверьте правильность лексемы.", bta.Order.Value, atributeName), innerException: null, caption: "Ошибка при обработке штрихкода", icon: MessageBoxIcon.Error);
+                    throw new ClientInformationException(String.Format("Атрибут {0}. {1} вернул пустое значение. Проверьте правильность лексемы.", bta.Order.Value, attributeName), innerException: null, caption: "Ошибка при обработке штрихкода", icon: MessageBoxIcon.Error);
                   }
                   string s = value.ToString();
                   int position = bta.GetPosition();
@@ -175,7 +175,7 @@ namespace PHARM.Server
                       }
                       else
                       {
-                        throw new ClientInformationException(String.Format("Размерность {0}.{1} ", bta.Order.Value, atributeName)
+                        throw new ClientInformationException(String.Format("Размерность {0}.{1} ", bta.Order.Value, attributeName)
                           + String.Format("не может превышать 32. Текущий размер {0}.", bta.Size.Value), innerException: null, caption: "Ошибка при обработке штрихкода", icon: MessageBoxIcon.Error);
                       }
                       break;
@@ -190,14 +190,14 @@ namespace PHARM.Server
                       }
                       else
                       {
-                        throw new ClientInformationException(String.Format("Размерность {0}.{1} ", bta.Order.Value, atributeName)
+                        throw new ClientInformationException(String.Format("Размерность {0}.{1} ", bta.Order.Value, attributeName)
                           + String.Format("не может превышать 64. Текущий размер {0}.", bta.Size.Value), innerException: null, caption: "Ошибка при обработке штрихкода", icon: MessageBoxIcon.Error);
                       }
                       break;
                     case (byte)BarcodeTemplateAttributeValueTypes.String:
                       if (bta.Size.Value % 8 > 0)
                       {
-                        throw new ClientInformationException(String.Format("Размерность {0}.{1} ", bta.Order.Value, atributeName)
+                        throw new ClientInformationException(String.Format("Размерность {0}.{1} ", bta.Order.Value, attributeName)
                           + String.Format("должна быть кратна 8. Текущий размер {0}.", bta.Size.Value), innerException: null, caption: "Ошибка при обработке штрихкода", icon: MessageBoxIcon.Error);
                       }
                       int size = bta.Size.Value / 8;
@@ -231,7 +231,7 @@ namespace PHARM.Server
                 catch (Exception ex)
                 {
                   throw new ClientInformationException(
-                    String.Format("Ошибка при обработке атрибута {0}.{1}.", bta.Order.Value, atributeName),
+                    String.Format("Ошибка при обработке атрибута {0}.{1}.", bta.Order.Value, attributeName),
                     innerException: ex,
                     caption: "Ошибка при обработке штрихкода",
                     icon: MessageBoxIcon.None);
@@ -318,11 +318,11 @@ namespace PHARM.Server
       {
         // Only the ID is fetched, because the stored procedure loads the rest of the template
         // itself.
-        BARCODE_TEMPLATE parameterValue = (BARCODE_TEMPLATE)(object)process.Object;
-        parameterValue.FetchAttributes = new PathsCollection();
-        parameterValue.FetchAttributes.Add((Step)BARCODE_TEMPLATE.siaBarcodeTemplateID);
-        parameterValue.Fetch();
-        string xml = GetXml(parameterValue.BarcodeTemplateID.Value, null, "stor.sp_BarcodeTemplateLoad");
+        BARCODE_TEMPLATE template = (BARCODE_TEMPLATE)(object)process.Object;
+        template.FetchAttributes = new PathsCollection();
+        template.FetchAttributes.Add((Step)BARCODE_TEMPLATE.siaBarcodeTemplateID);
+        template.Fetch();
+        string xml = GetXml(template.BarcodeTemplateID.Value, null, "stor.sp_BarcodeTemplateLoad");
         if (xml != null)
         {
           processOutput[process] = xml;
@@ -340,20 +340,20 @@ namespace PHARM.Server
       base.OnLoad(data);
       IDictionary<Guid, BARCODE_TEMPLATE> innerHashtable = GetInnerHashtable(data);
       Dictionary<string, List<BARCODE_TEMPLATE>> templates = new Dictionary<string, List<BARCODE_TEMPLATE>>();
-      foreach (BARCODE_TEMPLATE block in innerHashtable.Values)
+      foreach (BARCODE_TEMPLATE template in innerHashtable.Values)
       {
         // Attributes are sorted by Order once at load, so Prepare always packs them and reports
         // errors in that order.
-        block.BarcodeTemplateAttributes.Sort(new PathsList(BARCODE_TEMPLATE_ATTRIBUTE.siaOrder));
-        if (templates.TryGetValue(block.Entity.EntName.Value, out List<BARCODE_TEMPLATE> list))
+        template.BarcodeTemplateAttributes.Sort(new PathsList(BARCODE_TEMPLATE_ATTRIBUTE.siaOrder));
+        if (templates.TryGetValue(template.Entity.EntName.Value, out List<BARCODE_TEMPLATE> list))
         {
-          list.Add(block);
+          list.Add(template);
         }
         else
         {
           list = new List<BARCODE_TEMPLATE>();
-          list.Add(block);
-          templates.Add(block.Entity.EntName.Value, list);
+          list.Add(template);
+          templates.Add(template.Entity.EntName.Value, list);
         }
       }
       data["templates"] = templates;
