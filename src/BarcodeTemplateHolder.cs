@@ -93,12 +93,11 @@ namespace PHARM.Server
             DateTime date = (DateTime)process.GetParameterValue("ActualDate");
             string barcode = string.Empty;
 
-            List<BARCODE_TEMPLATE> btList = null;
             BARCODE_TEMPLATE barcodeTemplate = null;
 
             // The key is the entity's ShortName, matched against the ENTITIES.EntName the map was
             // grouped by in OnLoad.
-            if (templates.TryGetValue(entity.Description.ShortName, out btList))
+            if (templates.TryGetValue(entity.Description.ShortName, out List<BARCODE_TEMPLATE> btList))
             {
               // The first template in list order whose date range covers the date wins. If ranges
               // overlap, the later template is never used. EndDate null means open-ended, and both
@@ -124,8 +123,7 @@ namespace PHARM.Server
                 {
                   sb.AppendLine(String.Format("{0}. Размер поля - {1}. Наименование - {2}. Длина поля - {3}", bta.Order.Value, bta.Size.Value, bta.Description.Value, bta.Size.Value));
                 }
-                Exception innerException = new Exception(sb.ToString());
-                throw new ClientInformationException(String.Format("Длина штрих кода в шаблоне должна быть кратна 8. Длина {0}. Обратитесь к администратору!", length), caption: "Ошибка выполнения операции", icon: MessageBoxIcon.Error, innerException: innerException);
+                throw new ClientInformationException(String.Format("Длина штрих кода в шаблоне должна быть кратна 8. Длина {0}. Обратитесь к администратору!", length), caption: "Ошибка выполнения операции", icon: MessageBoxIcon.Error, innerException: new Exception(sb.ToString()));
               }
 
               PathsCollection paths = new PathsCollection();
@@ -318,9 +316,9 @@ namespace PHARM.Server
       {
         // Only the ID is fetched, because the stored procedure loads the rest of the template
         // itself.
-        BARCODE_TEMPLATE template = (BARCODE_TEMPLATE)(object)process.Object;
+        BARCODE_TEMPLATE template = (BARCODE_TEMPLATE)process.Object;
         template.FetchAttributes = new PathsCollection();
-        template.FetchAttributes.Add((Step)BARCODE_TEMPLATE.siaBarcodeTemplateID);
+        template.FetchAttributes.Add(BARCODE_TEMPLATE.siaBarcodeTemplateID);
         template.Fetch();
         string xml = GetXml(template.BarcodeTemplateID.Value, null, "stor.sp_BarcodeTemplateLoad");
         if (xml != null)
